@@ -51,6 +51,7 @@ namespace AuxiliaryLibrary
 
         public void Download(string RemotePath, string LocalPath, bool Resume)
         {
+            //No Caller Resumes
             using (WebResponse Response = Request(RemotePath, WebRequestMethods.Ftp.DownloadFile))
             using (Stream Source = Response.GetResponseStream())
             using (Stream Target = File.Create(LocalPath))
